@@ -9,8 +9,23 @@ namespace PhotoLib
     {
         public static bool Print(string printerQueue, string printerName, string strPhotoPath)
         {
+            PrintQueue queue = GetPrinterQueue(printerQueue);
+            if (queue == null)
+            {
+                return false;
+            }
             PrintDialog pd = new System.Windows.Controls.PrintDialog();
+            pd.PrintQueue = queue;
+            pd.PrintTicket = queue.DefaultPrintTicket;
 
+            // fit the photo to the printable area of the page
+            PageImageableArea area = queue.GetPrintCapabilities(pd.PrintTicket).PageImageableArea;
+            Rect printable = (area == null) ? new Rect(0, 0, pd.PrintableAreaWidth, pd.PrintableAreaHeight)
+                : new Rect(area.OriginWidth, area.OriginHeight, area.ExtentWidth, area.ExtentHeight);
+            var photo = new Image { Source = ImageHelper.GetClone(strPhotoPath), Stretch = System.Windows.Media.Stretch.Uniform };
+            photo.Measure(printable.Size);
+            photo.Arrange(printable);
+            pd.PrintVisual(photo, printerName);
             return true;
         }
 
