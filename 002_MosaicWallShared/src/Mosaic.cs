@@ -155,14 +155,8 @@ namespace MosaicWallShared
                 for (int y = 0; y < NumTilesY; y++)
                 {
                     // take 4 map entries containing an image and average their color
-                    int mapXZero = x * 2;
-                    int mapYZero = y * 2;
-
-                    var c1 = this.ColorMap[mapXZero, mapYZero];
-                    var c2 = this.ColorMap[mapXZero + 1, mapYZero];
-                    var c3 = this.ColorMap[mapXZero, mapYZero + 1];
-                    var c4 = this.ColorMap[mapXZero + 1, mapYZero + 1];
-
+                    Color c = GetTileTargetColor(new MosaicTile { Row = y, Col = x });
+                    ClassIO.Log(string.Format("Map R{0} C{1}: {2}", y, x, c));
                 }
             }
         }
@@ -378,6 +372,8 @@ namespace MosaicWallShared
             mt.ImageInfo = library[imageIndex];
             mt.Row = row;
             mt.Col = col;
+            mt.PlaceOrder = MosaicWallConfig.Settings.PlaceOrder;
+            MosaicWallConfig.Settings.PlaceOrder++;
             this.Tiles[index] = mt;
             return mt;
 

@@ -19,10 +19,10 @@ namespace MosaicWallShared {
   /// </summary>
   public class MosaicWallConfig : INotifyPropertyChanged {
 
-    public const int MODE_NOT_STARTED = 0;
-    public const int MODE_RUNNING = 1;
-    public const int MODE_COMPLETED = 3;
-    public const int MODE_PAUSED = 4;
+    public const int RUN_MODE_NONE = 0;
+    public const int RUN_MODE_NORMAL = 1;
+    public const int RUN_MODE_COMPLETE = 3;
+    public const int RUN_MODE_FROM_POOL = 4;
 
     #region Private Data
     /// <summary>
