@@ -356,16 +356,16 @@ namespace MosaicWall
 
             try
             {
-                foreach (ImageInfo info in photoList)
-                {
-                    if (info.Path.ToLower() == fileName.ToLower())
-                        return null;
-                }
-
-                if (!IsMediaSupported(fileName))
+                if (CheckIfPhotoExists(photoList, fileName.ToLower()))
                     return null;
 
-                photoList.Add(retinfo);
+                if (!IsMediaSupported(fileName) || !ClassIO.PollForStableFile(fileName, 3))
+                    return null;
+
+                retinfo = GetPhotoInfo(fileName);
+
+                if (retinfo != null)
+                    photoList.Add(retinfo);
 
             }
             catch (Exception e)
@@ -667,7 +667,7 @@ namespace MosaicWall
                                 {
                                     using (Bitmap bmp = new Bitmap(ph.ThumbImage))
                                     {
-                                        imgInfo = ImageProcessing.GetAverageColor(bmp, ph.ThumbImage.ToLower());
+                                        imgInfo = ImageProcessing.ImageProcessing.GetAverageColor(bmp, ph.ThumbImage.ToLower());
                                         imgInfo.OriginalPath = ii.Path;
                                     }
                                 }
@@ -826,21 +826,7 @@ namespace MosaicWall
                     {
                         try
                         {
-                            ImageInfo curInfo = null;
-
-                            Photo ph = new Photo();
-                            ph.FullPath = file;
-                            ph.FileTimeStamp = File.GetLastWriteTime(file);
-                            ph.GetThumbnail(MosaicWallConfig.Settings.MaxTileWidth, MosaicWallConfig.Settings.MaxTileHeight, true, 0);
-
-                            if (ph.ThumbImage != "")
-                            {
-                                using (Bitmap bmp = new Bitmap(ph.ThumbImage))
-                                {
-                                    curInfo = ImageProcessing.GetAverageColor(bmp, ph.ThumbImage.ToLower());
-                                    curInfo.OriginalPath = ph.FullPath.ToLower();
-                                }
-                            }
+                            ImageInfo curInfo = GetPhotoInfo(file);
 
                             if (curInfo != null)
                             {
@@ -855,6 +841,31 @@ namespace MosaicWall
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The photo's thumbnail and the average colours of its quadrants; null when no thumbnail
+        /// could be made.
+        /// </summary>
+        ImageInfo GetPhotoInfo(string file)
+        {
+            ImageInfo curInfo = null;
+
+            Photo ph = new Photo();
+            ph.FullPath = file;
+            ph.FileTimeStamp = File.GetLastWriteTime(file);
+            ph.GetThumbnail(MosaicWallConfig.Settings.MaxTileWidth, MosaicWallConfig.Settings.MaxTileHeight, true, 0);
+
+            if (ph.ThumbImage != "")
+            {
+                using (Bitmap bmp = new Bitmap(ph.ThumbImage))
+                {
+                    curInfo = ImageProcessing.ImageProcessing.GetAverageColor(bmp, ph.ThumbImage.ToLower());
+                    curInfo.OriginalPath = ph.FullPath.ToLower();
+                }
+            }
+
+            return curInfo;
         }
 
         public void LoadFilesForFolder(ConcurrentObservableCollection<ImageInfo> photoList, string folder)

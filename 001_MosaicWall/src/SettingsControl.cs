@@ -47,9 +47,9 @@ namespace MosaicWall
         {
           //Disable things that can not be modified in "Mosaic" mode.
           this.DataContext = mosaicWallConfig;
-          // Only ContinuousServer lets folders and names be edited. TestMode and Utility still
-          // allow Clear, and any other mode locks all three.
-          if (mosaicWallConfig.RunMode == RunModeEnum.ContinuousServer)
+          // Only a mosaic not started lets folders and names be edited. A stopped or completed
+          // one still allows Clear, and a running one locks all three.
+          if (mosaicWallConfig.RunMode == MosaicWallConfig.RUN_MODE_NONE)
           {
             this.panelFolders.IsEnabled = true;
             this.panelNames.IsEnabled = true;
@@ -60,7 +60,7 @@ namespace MosaicWall
             this.panelFolders.IsEnabled = false;
             this.panelNames.IsEnabled = false;
 
-            if ((mosaicWallConfig.RunMode == RunModeEnum.TestMode) || (mosaicWallConfig.RunMode == RunModeEnum.Utility))
+            if ((mosaicWallConfig.RunMode == MosaicWallConfig.RUN_MODE_FROM_POOL) || (mosaicWallConfig.RunMode == MosaicWallConfig.RUN_MODE_COMPLETE))
               this.buttonClear.IsEnabled = true;
             else
               this.buttonClear.IsEnabled = false;
@@ -128,12 +128,13 @@ namespace MosaicWall
       private void buttonSaveConfig_Click(object sender, RoutedEventArgs e)
       {
         SaveFileDialog saveFileDialog = new SaveFileDialog();
-        // Index 0 is read without a count check, so an empty ConfigList throws here before the
-        // dialog opens. Only a null entry is tolerated, in which case the dialog opens at its
-        // default folder.
-        MosaicWallConfig.LastConfigItem lastConfigItem = MosaicWallConfig.LastList.ConfigList[0];
-        if (lastConfigItem != null)
-          saveFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(lastConfigItem.ConfigFilename);
+        // With no recent project, or a null entry, the dialog opens at its default folder.
+        if (MosaicWallConfig.LastList.ConfigList.Count > 0)
+        {
+          MosaicWallConfig.LastConfigItem lastConfigItem = MosaicWallConfig.LastList.ConfigList[0];
+          if (lastConfigItem != null)
+            saveFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(lastConfigItem.ConfigFilename);
+        }
         if (DialogResult.OK != saveFileDialog.ShowDialog())
           return;
         MosaicWallConfig.Settings.Save(saveFileDialog.FileName, true);

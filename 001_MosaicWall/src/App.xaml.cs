@@ -1,0 +1,8 @@
+namespace MosaicWall
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}

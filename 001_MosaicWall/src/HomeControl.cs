@@ -1,0 +1,59 @@
+namespace MosaicWall
+{
+    using System;
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Threading;
+    using MosaicWallShared;
+
+    public partial class HomeControl : UserControl
+    {
+      public delegate void AutoPrintEventHandler();
+
+      /// <summary>
+      /// Raised while the timer is on and the mosaic runs, so that pool photos fill the mosaic
+      /// over EventDuration minutes.
+      /// </summary>
+      public event AutoPrintEventHandler AutoPrintHandler;
+
+      private DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+      private DateTime lastFill = DateTime.Now;
+
+      public HomeControl()
+      {
+        InitializeComponent();
+        this.simpleSettings.DataContext = MosaicWallConfig.Settings;
+        this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(this.HomeControl_IsVisibleChanged);
+        this.timer.Tick += new EventHandler(this.Timer_Tick);
+        this.timer.Start();
+      }
+
+      /// <summary>
+      /// New or Load on the settings page replace Settings, so showing the page binds it again.
+      /// </summary>
+      private void HomeControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+      {
+        if (this.Visibility == Visibility.Visible)
+          this.simpleSettings.DataContext = MosaicWallConfig.Settings;
+      }
+
+      private void Timer_Tick(object sender, EventArgs e)
+      {
+        MosaicWallConfig config = MosaicWallConfig.Settings;
+        if (!config.UseTimer || config.RunMode != MosaicWallConfig.RUN_MODE_NORMAL || config.EventDuration <= 0)
+        {
+          this.lastFill = DateTime.Now;
+          return;
+        }
+        double seconds = config.EventDuration * 60.0 / (config.NumTilesX * config.NumTilesY);
+        if ((DateTime.Now - this.lastFill).TotalSeconds >= seconds)
+        {
+          this.lastFill = DateTime.Now;
+          if (AutoPrintHandler != null)
+          {
+            AutoPrintHandler();
+          }
+        }
+      }
+    }
+}
