@@ -25,19 +25,12 @@ namespace MosaicWall.Tests
             return file;
         }
 
-        static Bitmap Filled(int width, int height, Color color)
-        {
-            var bmp = new Bitmap(width, height);
-            using (var g = Graphics.FromImage(bmp)) g.Clear(color);
-            return bmp;
-        }
-
         [Fact]
         public void EncodeGIF_WritesFramesThatReadBack()
         {
-            Bitmap blue = Filled(4, 3, Color.Blue);
+            Bitmap blue = ImageUtilTests.Filled(4, 3, Color.Blue);
             blue.SetPixel(1, 1, Color.Yellow);
-            string file = WriteGif(1, Filled(4, 3, Color.Red), blue);
+            string file = WriteGif(1, ImageUtilTests.Filled(4, 3, Color.Red), blue);
             using (var gif = (Bitmap)Image.FromFile(file))
             {
                 Assert.Equal(2, gif.GetFrameCount(FrameDimension.Time));
@@ -94,7 +87,7 @@ namespace MosaicWall.Tests
             foreach (var color in new[] { Color.Red, Color.Green, Color.Blue })
             {
                 string file = Path.Combine(folder, color.Name + ".png");
-                Filled(40, 20, color).Save(file, ImageFormat.Png);
+                ImageUtilTests.Filled(40, 20, color).Save(file, ImageFormat.Png);
                 files.Add(file);
             }
             string gifFile = Path.Combine(folder, "anim.gif");
@@ -125,7 +118,7 @@ namespace MosaicWall.Tests
         [Fact]
         public void ReadBlock_ReadsEveryBlockUpToTheTrailer()
         {
-            string file = WriteGif(2, Filled(4, 3, Color.Red), Filled(4, 3, Color.Blue));
+            string file = WriteGif(2, ImageUtilTests.Filled(4, 3, Color.Red), ImageUtilTests.Filled(4, 3, Color.Blue));
             using (var stream = new MemoryStream(File.ReadAllBytes(file)))
             {
                 foreach (bool metadataOnly in new[] { true, false })
@@ -148,7 +141,7 @@ namespace MosaicWall.Tests
         [Fact]
         public void ReadBlock_WithoutRepeatHasNoLoopExtension()
         {
-            string file = WriteGif(0, Filled(4, 3, Color.Red));
+            string file = WriteGif(0, ImageUtilTests.Filled(4, 3, Color.Red));
             using (var stream = new MemoryStream(File.ReadAllBytes(file)))
             {
                 Assert.IsType<GifCommentExtension>(ReadBlocks(stream, true)[0]);
@@ -158,7 +151,7 @@ namespace MosaicWall.Tests
         [Fact]
         public void ReadBlock_RejectsCutStreamAndUnknownBytes()
         {
-            byte[] gif = File.ReadAllBytes(WriteGif(0, Filled(4, 3, Color.Red)));
+            byte[] gif = File.ReadAllBytes(WriteGif(0, ImageUtilTests.Filled(4, 3, Color.Red)));
             var none = new List<GifExtension>();
             Assert.Throws<EndOfStreamException>(() => ReadBlocks(new MemoryStream(gif, 0, gif.Length - 10), false));
             Assert.Throws<InvalidDataException>(() => GifBlock.ReadBlock(new MemoryStream(new byte[] { 0x42 }), none, false));

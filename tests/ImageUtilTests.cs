@@ -8,7 +8,7 @@ namespace MosaicWall.Tests
 {
     public class ImageUtilTests
     {
-        static Bitmap Filled(int width, int height, Color color)
+        internal static Bitmap Filled(int width, int height, Color color)
         {
             var bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
             using (var g = Graphics.FromImage(bmp)) g.Clear(color);

@@ -29,12 +29,7 @@ namespace ImageProcessing
         {
             double[] lab1 = ColorModelHelper.GetColorComponents(Color.FromArgb(color1.R, color1.G, color1.B), ColorModel.LabColorSpace);
             double[] lab2 = ColorModelHelper.GetColorComponents(Color.FromArgb(color2.R, color2.G, color2.B), ColorModel.LabColorSpace);
-            double sum = 0;
-            for (int i = 0; i < 3; i++)
-            {
-                sum += (lab1[i] - lab2[i]) * (lab1[i] - lab2[i]);
-            }
-            return System.Math.Sqrt(sum);
+            return System.Math.Sqrt(ColorModelHelper.GetSquaredDistance(lab1, lab2));
         }
     }
 
@@ -54,7 +49,7 @@ namespace ImageProcessing
                     Color c = AverageColor(image, Part(image, x, y, 2 * numTilesX, 2 * numTilesY));
                     map[x, y] = new ColorMapElement
                     {
-                        color = MediaColor.FromRgb(c.R, c.G, c.B),
+                        color = ToMedia(c),
                         hsl = new ImageUtil.HLSRGB(c)
                     };
                 }

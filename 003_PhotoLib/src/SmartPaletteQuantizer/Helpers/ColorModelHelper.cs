@@ -40,12 +40,7 @@ namespace SmartPaletteQuantizer.Helpers
             double leastDistance = double.MaxValue;
             for (int index = 0; index < palette.Count; index++)
             {
-                double[] other = GetColorComponents(palette[index], colorModel);
-                double distance = 0;
-                for (int i = 0; i < 3; i++)
-                {
-                    distance += (components[i] - other[i]) * (components[i] - other[i]);
-                }
+                double distance = GetSquaredDistance(components, GetColorComponents(palette[index], colorModel));
                 if (distance < leastDistance)
                 {
                     leastDistance = distance;
@@ -53,6 +48,19 @@ namespace SmartPaletteQuantizer.Helpers
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// The squared Euclidean distance between two colours' components.
+        /// </summary>
+        public static double GetSquaredDistance(double[] components, double[] other)
+        {
+            double distance = 0;
+            for (int i = 0; i < 3; i++)
+            {
+                distance += (components[i] - other[i]) * (components[i] - other[i]);
+            }
+            return distance;
         }
 
         private static double[] ToXYZ(Color color)
