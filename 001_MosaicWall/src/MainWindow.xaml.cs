@@ -487,6 +487,7 @@ namespace MosaicWall
                 {
                     string niceName = "ROW_" + row + "_COL_" + col;
                     string destFile = Path.Combine(config.FinalTileFolder, niceName + ".jpg");
+                    string tintedFile = CreateTintedTile(m, tstTile);
 
                     // 1. Create the original image
                     Dispatcher.Invoke(new Action(() =>
@@ -504,7 +505,7 @@ namespace MosaicWall
                         Mosaic.ProcessTile(curFile, config.TargetOpacity, destFile, textOverlay, config.TextOverlayOpacity,
                             config.MaxTileWidth, config.MaxTileHeight,
                             0, 90,
-                            tstTile.OriginalPath, config.OverlayOpacity,
+                            tintedFile, config.OverlayOpacity,
                             colTL, colTR, colBL, colBR, 
                             config.ColorOverlayOpacity, 
                             config.TextOverlayFontSize);
@@ -894,7 +895,7 @@ namespace MosaicWall
                     {
                         try
                         {
-                            ImageInfo curInfo = new ImageInfo(file.ToLower());
+                            ImageInfo curInfo = new ImageInfo(file.ToLower()) { OriginalPath = file.ToLower() };
 
                             // File.Open with FileMode.Open asks for read/write with no sharing, so
                             // it throws while another process still has the file open. The catch
