@@ -193,12 +193,12 @@ namespace MosaicWall
 		{
 			MosaicWallConfig project = MosaicWallConfig.Settings;
 
-			// RUN_MODE_NONE makes CreateFinalTiles return and the folder loaders stop.
-			project.RunMode = MosaicWallConfig.RUN_MODE_NONE;
-
 			if (MessageBox.Show("Are you sure?  This will clear all tiles + temp files and restart this mosaic from the beginning.",
 				"Are you sure?", MessageBoxButton.YesNoCancel) == MessageBoxResult.Yes)
 			{
+				// RUN_MODE_NONE makes CreateFinalTiles return and the folder loaders stop.
+				project.RunMode = MosaicWallConfig.RUN_MODE_NONE;
+
 				ClearMosaic();
 
 				if (!string.IsNullOrWhiteSpace(project.FinalTileFolder))
@@ -242,6 +242,10 @@ namespace MosaicWall
 				SaveProject();
                 UserMessage("Mosaic cleared... run again to create.");
                 buttonRun.Visibility = System.Windows.Visibility.Visible;
+                buttonStop.Visibility = System.Windows.Visibility.Visible;
+                runPanel.Visibility = System.Windows.Visibility.Collapsed;
+                startPanel.Visibility = System.Windows.Visibility.Visible;
+                homeControl.simpleSettings.Visibility = Visibility.Visible;
             }
 		}
 
@@ -764,15 +768,15 @@ namespace MosaicWall
                                 tileCounter++;
                             }
 
-                            // Stop sets RUN_MODE_FROM_POOL and Clear or New set RUN_MODE_NONE.
-                            // Either one ends this thread.
-                            if (MosaicWallConfig.Settings.RunMode == MosaicWallConfig.RUN_MODE_FROM_POOL ||
-                                MosaicWallConfig.Settings.RunMode == MosaicWallConfig.RUN_MODE_NONE)
-                            {
-                                return;
-                            }
-
                             Thread.Sleep(0);
+                        }
+
+                        // Stop sets RUN_MODE_FROM_POOL and Clear or New set RUN_MODE_NONE.
+                        // Either one ends this thread.
+                        if (MosaicWallConfig.Settings.RunMode == MosaicWallConfig.RUN_MODE_FROM_POOL ||
+                            MosaicWallConfig.Settings.RunMode == MosaicWallConfig.RUN_MODE_NONE)
+                        {
+                            return;
                         }
                     }
                 }

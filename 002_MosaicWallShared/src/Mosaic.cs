@@ -131,8 +131,9 @@ namespace MosaicWallShared
 
                     this.ColorMap = ImageProcessing.ImageProcessing.CreateMapAndTiles(SourceTileRoot, SourceTileFolder, resized, (int)outSizeX, (int)outSizeY, NumTilesX, NumTilesY);
                     // One empty tile per grid cell, so later index lookups stay within NumTilesX *
-                    // NumTilesY.
+                    // NumTilesY. Placing starts again at the first of them.
                     int numTiles = NumTilesX * NumTilesY;
+                    MosaicWallConfig.Settings.PlaceOrder = 0;
                     this.Tiles = new ConcurrentObservableCollection<MosaicTile>();
                     for (int i = 0; i < numTiles; i++)
                     {
