@@ -295,6 +295,11 @@ namespace MosaicWallShared {
       }
     }
 
+    /// <summary>
+    /// Written first, so that loading a project sets the default subfolders before the saved ones
+    /// are read.
+    /// </summary>
+    [JsonProperty(Order = -2)]
     public string EventFolder {
       get { return eventFolder; }
       set {
