@@ -1,7 +1,6 @@
 namespace MosaicWall
 {
     using System;
-    using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Threading;
     using MosaicWallShared;
@@ -23,18 +22,8 @@ namespace MosaicWall
       {
         InitializeComponent();
         this.simpleSettings.DataContext = MosaicWallConfig.Settings;
-        this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(this.HomeControl_IsVisibleChanged);
         this.timer.Tick += new EventHandler(this.Timer_Tick);
         this.timer.Start();
-      }
-
-      /// <summary>
-      /// New or Load on the settings page replace Settings, so showing the page binds it again.
-      /// </summary>
-      private void HomeControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
-      {
-        if (this.Visibility == Visibility.Visible)
-          this.simpleSettings.DataContext = MosaicWallConfig.Settings;
       }
 
       private void Timer_Tick(object sender, EventArgs e)

@@ -79,6 +79,8 @@ namespace MosaicWall
 
             settings.SetupPrinterHandler += Settings_SetupPrinterHandler;
             settings.buttonClear.Click += ButtonClear_Click;
+            settings.buttonNewConfig.Click += ButtonNew_Click;
+            settings.buttonBrowseConfig.Click += ButtonLoad_Click;
 
             Loaded += MainWindow_Loaded;
         }
