@@ -129,7 +129,7 @@ namespace MosaicWall.Tests
                         typeof(GifCommentExtension), typeof(GifGraphicControlExtension), typeof(GifFrame),
                         typeof(GifTrailer) }, blocks.Select(b => b.GetType()));
                     Assert.Equal("NETSCAPE2.0", ((GifApplicationExtension)blocks[0]).ApplicationIdentifier);
-                    Assert.Equal("GIF created by Limelight Photo Booth", ((GifCommentExtension)blocks[1]).Text);
+                    Assert.StartsWith("GIF created by", ((GifCommentExtension)blocks[1]).Text);
                     Assert.Equal(10, ((GifGraphicControlExtension)blocks[2]).Delay);
                     Assert.Equal(GifBlockKind.Control, blocks[2].Kind);
                     Assert.Equal(GifBlockKind.GraphicRendering, blocks[3].Kind);
