@@ -298,8 +298,8 @@ namespace MosaicWall
             eventWatcher.Path = watchPath;
             eventWatcher.EnableRaisingEvents = true;
 
-            // The pool folder is optional. If it cannot be validated, the user is only warned and
-            // watching still starts.
+            // The pool folder is optional. If it cannot be validated, the user is only warned, the
+            // pool is not watched and watching of the watch folder still starts.
             if (MosaicWallConfig.Settings.PoolFolder != "")
             {
                 watchPath = MosaicWallConfig.Settings.PoolFolder;
@@ -308,9 +308,11 @@ namespace MosaicWall
                 {
                     MessageBox.Show("Could not create or open pool folder:\n" + watchPath);
                 }
-
-                poolWatcher.Path = watchPath;
-                poolWatcher.EnableRaisingEvents = true;
+                else
+                {
+                    poolWatcher.Path = watchPath;
+                    poolWatcher.EnableRaisingEvents = true;
+                }
             }
 
             return true;
@@ -640,9 +642,12 @@ namespace MosaicWall
             int totalTiles = p.NumTilesY * p.NumTilesX;
 
             // The loop also ends once PlaceOrder reaches the tile count, for example 300 on a 20 ×
-            // 15 grid, since there are no free cells left.
-            while (p.RunMode != MosaicWallConfig.RUN_MODE_COMPLETE &&
-                p.RunMode != MosaicWallConfig.RUN_MODE_FROM_POOL &&
+            // 15 grid, since there are no free cells left. The run mode is read from the current
+            // project, so Stop, Clear, New and Load all end this thread before the next Run starts
+            // another.
+            while (MosaicWallConfig.Settings.RunMode != MosaicWallConfig.RUN_MODE_COMPLETE &&
+                MosaicWallConfig.Settings.RunMode != MosaicWallConfig.RUN_MODE_FROM_POOL &&
+                MosaicWallConfig.Settings.RunMode != MosaicWallConfig.RUN_MODE_NONE &&
                 p.PlaceOrder < totalTiles)
             {
                 // Rescans the whole watch folder on every pass, so photos are found even when no
@@ -702,9 +707,10 @@ namespace MosaicWall
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // ignore, usually list modified issue
+                    // The pass is tried again after the wait below.
+                    logs.LogMessage("Exception placing photos: " + e.Message, null);
                 }
 
                 // scan for more images periodically
@@ -763,11 +769,13 @@ namespace MosaicWall
                                     updateMosaic = true;
                                 }
 
-                                // Advances whether or not CreateFinalTile made a new tile. Tiles
-                                // already finished in a loaded project return false, and they
-                                // still have to be passed over or the counter would never reach
-                                // the rest.
-                                tileCounter++;
+                                // Advances once the tile has its rendered image, made now or
+                                // already finished in a loaded project (CreateFinalTile returns
+                                // false for those). A photo not yet stable, or a render that
+                                // failed, is tried again on the next sweep; a photo no longer on
+                                // disk is passed over.
+                                if (!string.IsNullOrEmpty(tstTile.ImagePath) || !File.Exists(tstTile.OriginalPath))
+                                    tileCounter++;
                             }
 
                             Thread.Sleep(0);

@@ -43,7 +43,7 @@ namespace MosaicWall
       private void SettingsControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
       {
         MosaicWallConfig mosaicWallConfig = MosaicWallConfig.Settings;
-        if (this.Visibility == Visibility.Visible)
+        if (this.IsVisible)
         {
           //Disable things that can not be modified in "Mosaic" mode.
           this.DataContext = mosaicWallConfig;

@@ -99,7 +99,7 @@ namespace MosaicWall
         this.SelectionMade(TOOLPICKER_HOME);
         if (this.buttonHome != null)
         {
-          this.buttonHome.Opacity = 0.8;
+          this.buttonHome.Opacity = 1.0;
         }
         if (this.buttonSettings != null)
         {
