@@ -720,8 +720,9 @@ namespace MosaicWall
 
                 // Waits up to 500 × 10 ms = 5 s before rescanning. Event_Created clears
                 // placeThreadSleeping, which ends the wait early when a file lands in the drop
-                // folder.
-                while (placeThreadSleeping && count < numSleepMS)
+                // folder. Leaving the normal run mode ends it too, so the thread is gone before the
+                // next Run starts another.
+                while (placeThreadSleeping && count < numSleepMS && MosaicWallConfig.Settings.RunMode == MosaicWallConfig.RUN_MODE_NORMAL)
                 {
                     count++;
                     Thread.Sleep(10);
