@@ -18,7 +18,8 @@ namespace MosaicWall.Tests
             string folder = TestFolder.Create();
             var sample = new Sample { Name = "wall", Count = 3 };
             string json = Path.Combine(folder, "sample.json");
-            ClassIO.WriteClassFileJSON(json, sample, typeof(Sample));
+            Assert.True(ClassIO.WriteClassFileJSON(json, sample, typeof(Sample)));
+            Assert.False(ClassIO.WriteClassFileJSON(Path.Combine(folder, "none", "sample.json"), sample, typeof(Sample)));
             var readJson = (Sample)ClassIO.ReadClassFileJSON(json, typeof(Sample));
             Assert.Equal("wall", readJson.Name);
             Assert.Equal(3, readJson.Count);

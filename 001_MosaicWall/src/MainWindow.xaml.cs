@@ -1302,10 +1302,10 @@ namespace MosaicWall
                 string fileName = System.IO.Path.Combine(MosaicWallConfig.Settings.EventFolder,
                     MosaicWallConfig.Settings.ConfigName + ".mw_proj");
 
-                MosaicWallConfig.Settings.Save(fileName, true);
-
                 // autosaves into the mosaic folder
-                if (MosaicWallConfig.Settings.RunMode != MosaicWallConfig.RUN_MODE_COMPLETE)
+                if (!MosaicWallConfig.Settings.Save(fileName, true))
+                    UserMessage("Could not save " + fileName);
+                else if (MosaicWallConfig.Settings.RunMode != MosaicWallConfig.RUN_MODE_COMPLETE)
                     UserMessage(MosaicWallConfig.Settings.ConfigName + " mosaic project file saved.");
             }
         }

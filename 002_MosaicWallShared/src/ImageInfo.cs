@@ -39,8 +39,8 @@ namespace MosaicWallShared
             int g = (avgs[0].G + avgs[1].G + avgs[2].G + avgs[3].G) / 4;
             int b = (avgs[0].B + avgs[1].B + avgs[2].B + avgs[3].B) / 4;
 
-            // Only R, G and B are set, so alpha stays 0 on the returned color.
-            return new Color() { R = (byte)r, G = (byte)g, B = (byte)b };
+            // The returned color is opaque.
+            return Color.FromRgb((byte)r, (byte)g, (byte)b);
               
         }
         

@@ -70,6 +70,8 @@ namespace MosaicWallShared
         public void Clear()
         {
             // destroy the dynamic composite image
+            rollingGraphics?.Dispose();
+            rollingSource?.Dispose();
             rollingSource = null;
             NumTilesPrinted = 0;
         }
@@ -253,9 +255,8 @@ namespace MosaicWallShared
                 // out of tiles that remain to be filled, get one randomly then assign the image
                 // correct place will have occured
                 Random random3 = new Random();
-                // Random.Next(max) excludes max, so with several candidates the last one is never
-                // picked; with one candidate Next(0) returns 0.
-                int n = random3.Next(freeTiles.Count - 1);
+                // Random.Next(max) excludes max, so every candidate can be picked.
+                int n = random3.Next(freeTiles.Count);
 
                 int index = freeTiles[n].index;
                 // Turns the row-major index back into row and column: with 10 columns, index 23
@@ -302,7 +303,7 @@ namespace MosaicWallShared
                 return null;
             }
 
-            int n = new Random().Next(unusedTiles.Count - 1);
+            int n = new Random().Next(unusedTiles.Count);
             var mt = this.FillMosaicTile(unusedTiles[n], library);
             return mt;
 
@@ -420,7 +421,7 @@ namespace MosaicWallShared
             {
                 // no matches, so just go with a random choice.
                 Random r = new Random();
-                indexOf = r.Next(library.Count - 1);
+                indexOf = r.Next(library.Count);
             }
             // it's okay if this overshoots about 10 or 15% so we don't need locks
             library[indexOf].TimesUsed = library[indexOf].TimesUsed + 1;
@@ -742,11 +743,14 @@ namespace MosaicWallShared
         /// </summary>
         public void CreateVisual(int imageSizeX, int imageSizeY)
         {
+            // The previous composite, if any, is released first.
+            rollingGraphics?.Dispose();
+            rollingSource?.Dispose();
             rollingSource = new Bitmap(imageSizeX, imageSizeY);
             tileSize.Width = (int)((double)imageSizeX / (double)NumTilesX);
             tileSize.Height = (int)((double)imageSizeY / (double)NumTilesY);
             rollingGraphics = Graphics.FromImage(rollingSource);
-            rollingGraphics.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.Black), 0, 0, imageSizeX, imageSizeY);
+            rollingGraphics.FillRectangle(System.Drawing.Brushes.Black, 0, 0, imageSizeX, imageSizeY);
         }
 
         public void UpdateVisual()
@@ -760,23 +764,25 @@ namespace MosaicWallShared
 
         /// <summary>
         /// Writes a debug PNG labelled with one-based "R&lt;row&gt; C&lt;col&gt;" cells. Any
-        /// exception is swallowed, and in that case no file is written.
+        /// exception is swallowed, and in that case no file is written. The drawing objects are
+        /// released either way.
         /// </summary>
         public void CreateGrid(string filename, int imageSizeX, int imageSizeY)
         {
+            Bitmap bmp = null;
+            Graphics gDebug = null;
+            Pen gPen = null;
             try
             {
-                Bitmap bmp = null;
                 Size tileSize;
                 tileSize = new Size();
-                Graphics gDebug = null;
                 bmp = new Bitmap(imageSizeX, imageSizeY);
                 bmp.SetResolution(100f, 100f);
                 tileSize.Width = (int)((double)imageSizeX / (double)NumTilesX);
                 tileSize.Height = (int)((double)imageSizeY / (double)NumTilesY);
 
                 gDebug = Graphics.FromImage(bmp);
-                gDebug.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.Black), 0, 0, imageSizeX, imageSizeY);
+                gDebug.FillRectangle(System.Drawing.Brushes.Black, 0, 0, imageSizeX, imageSizeY);
 
                 using (Font font = new Font(System.Drawing.SystemFonts.DefaultFont.FontFamily, 14, System.Drawing.FontStyle.Regular))
                 {
@@ -802,7 +808,7 @@ namespace MosaicWallShared
                     }
                 }
 
-                Pen gPen = new Pen(System.Drawing.Brushes.White, 2f);
+                gPen = new Pen(System.Drawing.Brushes.White, 2f);
                 Point pLeft = new Point();
                 Point pRight = new Point();
                 for (int y = 0; y < this.NumTilesY; y++)
@@ -830,12 +836,16 @@ namespace MosaicWallShared
                 gDebug.DrawRectangle(gPen, 0, 0, imageSizeX, imageSizeY);
 
                 bmp.Save(filename, System.Drawing.Imaging.ImageFormat.Png);
-                gDebug.Dispose();
-                bmp.Dispose();
             }
             catch (Exception)
             {
 
+            }
+            finally
+            {
+                gPen?.Dispose();
+                gDebug?.Dispose();
+                bmp?.Dispose();
             }
        }
 

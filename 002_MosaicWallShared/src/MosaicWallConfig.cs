@@ -561,8 +561,9 @@ namespace MosaicWallShared {
       try {
         string lastConfig = Path.Combine(ClassIO.AppDataFolder, "lastConfig.json");
         if(File.Exists(lastConfig)) {
-          // If the file does not deserialize to a LastConfigList, LastList becomes null here.
-          LastList = ClassIO.ReadClassFileJSON(lastConfig, typeof(LastConfigList)) as LastConfigList;
+          // If the file does not deserialize to a LastConfigList, LastList starts empty, so the
+          // Load and Save As dialogs can still read it.
+          LastList = ClassIO.ReadClassFileJSON(lastConfig, typeof(LastConfigList)) as LastConfigList ?? new LastConfigList();
           if (LastList == null || LastList.ConfigList.Count == 0)
             lastItem = new LastConfigItem();
           else
@@ -588,7 +589,7 @@ namespace MosaicWallShared {
         LastList.ConfigList.RemoveRange(MAX_CONFIG_LIST, LastList.ConfigList.Count - MAX_CONFIG_LIST);
       }
       
-      ClassIO.WriteClassFileJSON("lastconfig.json", LastList, LastList.GetType());
+      ClassIO.WriteClassFileJSON(Path.Combine(ClassIO.AppDataFolder, "lastConfig.json"), LastList, LastList.GetType());
     }
     #endregion
 
@@ -632,11 +633,15 @@ namespace MosaicWallShared {
       return saveConfig;
     }
 
-    public void Save(string fileName = "", bool saveLast = true) {
+    /// <summary>
+    /// Returns false when the project file could not be written; the reason is logged. A call made
+    /// while a save is under way returns true and leaves the file to that save.
+    /// </summary>
+    public bool Save(string fileName = "", bool saveLast = true) {
       // Guards against re-entry, for example when a PropertyChanged handler calls Save again after
       // LastSaveTime changes.
       if (isSaving)
-        return;
+        return true;
 
       isSaving = true;
       try {
@@ -645,19 +650,25 @@ namespace MosaicWallShared {
           fileName = Path.Combine(MosaicWallConfig.Settings.EventFolder, MosaicWallConfig.Settings.ConfigName + @".mw_proj");
         }
 
+        // The saved project goes to the front of the recent list, as a loaded one does.
         if (LastList != null & saveLast) {
-          LastSetting.ConfigFilename = fileName;
+          LastList.ConfigList.RemoveAll(s => s.ConfigFilename == fileName);
+          LastList.ConfigList.Insert(0, new LastConfigItem { ConfigFilename = fileName, ConfigDesc = ConfigName });
           SaveLast();
         }
 
         // Set before writing so that the saved file carries the new time.
         LastSaveTime = DateTime.Now;
-        ClassIO.WriteClassFileJSON(fileName, this, this.GetType());
+        if (!ClassIO.WriteClassFileJSON(fileName, this, this.GetType()))
+          return false;
 
-        // Reached only if the write did not throw. A failed save leaves IsNew unchanged.
+        // Reached only if the write succeeded. A failed save leaves IsNew unchanged.
         IsNew = false;
+        return true;
       }
-      catch (Exception) {
+      catch (Exception e) {
+        ClassIO.WriteLine(null, string.Format("Problem saving config: {0}", e.Message), true);
+        return false;
       }
       finally {
         // Cleared even after an exception, so later saves are not blocked.

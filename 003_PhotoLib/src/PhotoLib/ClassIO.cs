@@ -239,7 +239,10 @@ namespace PhotoLib
         }
 
 
-        public static void WriteClassFileJSON(String fileName, Object theClass, System.Type theType)
+        /// <summary>
+        /// Returns false, after logging why, when the file could not be written.
+        /// </summary>
+        public static bool WriteClassFileJSON(String fileName, Object theClass, System.Type theType)
         {
             try
             {
@@ -254,6 +257,7 @@ namespace PhotoLib
                 }
                 var jsonData = JsonConvert.SerializeObject(theClass);
                 File.WriteAllText(fileName, jsonData);
+                return true;
             }
             catch (Exception ex)
             {
@@ -261,6 +265,7 @@ namespace PhotoLib
                 {
                     ClassIO.WriteLine(null, string.Format("ERROR: WriteClassFile {0}", ex.Message), true);
                 }
+                return false;
             }
         }
 
