@@ -102,6 +102,24 @@ namespace MosaicWall.Tests
             }
         }
 
+        [Fact]
+        public void CreateAnimatedGifFromFiles_DrawsOnlyThisCallsOverlay()
+        {
+            string folder = TestFolder.Create();
+            string photo = Path.Combine(folder, "red.png");
+            ImageUtilTests.Filled(20, 10, Color.Red).Save(photo, ImageFormat.Png);
+            string overlay = Path.Combine(folder, "overlay.png");
+            ImageUtilTests.Filled(20, 10, Color.Blue).Save(overlay, ImageFormat.Png);
+            foreach (var expected in new[] { Color.Blue, Color.Red })
+            {
+                string gifFile = Path.Combine(folder, expected.Name + ".gif");
+                EncodeGIF.CreateAnimatedGifFromFiles(gifFile, new List<string> { photo }, 0, 0, TimeSpan.FromMilliseconds(500), 20, 20,
+                    expected == Color.Blue ? overlay : null, new ExactQuantizer(), null);
+                using (var gif = (Bitmap)Image.FromFile(gifFile))
+                    Assert.Equal(expected.ToArgb(), gif.GetPixel(5, 5).ToArgb());
+            }
+        }
+
         static List<GifBlock> ReadBlocks(Stream stream, bool metadataOnly)
         {
             stream.Seek(6 + 7 + 768, SeekOrigin.Begin);	// header, screen descriptor, global colour table
@@ -139,13 +157,18 @@ namespace MosaicWall.Tests
         }
 
         [Fact]
-        public void ReadBlock_WithoutRepeatHasNoLoopExtension()
+        public void ReadBlock_RepeatZeroLoopsForeverNegativeHasNoLoopExtension()
         {
-            string file = WriteGif(0, ImageUtilTests.Filled(4, 3, Color.Red));
+            string file = WriteGif(-1, ImageUtilTests.Filled(4, 3, Color.Red));
             using (var stream = new MemoryStream(File.ReadAllBytes(file)))
             {
                 Assert.IsType<GifCommentExtension>(ReadBlocks(stream, true)[0]);
             }
+
+            byte[] gif = File.ReadAllBytes(WriteGif(0, ImageUtilTests.Filled(4, 3, Color.Red)));
+            int loop = 6 + 7 + 768 + 3;	// header, screen descriptor, global colour table, extension start
+            Assert.Equal("NETSCAPE2.0", System.Text.Encoding.ASCII.GetString(gif, loop, 11));
+            Assert.Equal(new byte[] { 3, 1, 0, 0 }, gif.Skip(loop + 11).Take(4));
         }
 
         [Fact]

@@ -33,6 +33,12 @@ namespace MosaicWall.Tests
             var val = Filled(2, 2, Color.FromArgb(200, 40, 40));
             ImageUtil.HueValSat(val, 120, 0, 0);
             Assert.InRange(val.GetPixel(1, 1).GetHue(), 115, 125);
+
+            // a hue between 300 and 360 (here 330) is darkened too, keeping its hue
+            var magenta = Filled(2, 2, Color.FromArgb(200, 40, 120));
+            ImageUtil.HueValSat(magenta, 0, -0.5f, 0);
+            Assert.InRange(magenta.GetPixel(1, 1).R, 70, 74);
+            Assert.InRange(magenta.GetPixel(1, 1).GetHue(), 325, 335);
         }
 
         [Fact]

@@ -912,11 +912,11 @@ namespace MosaicWall
                         {
                             ImageInfo curInfo = new ImageInfo(file.ToLower()) { OriginalPath = file.ToLower() };
 
-                            // File.Open with FileMode.Open asks for read/write with no sharing, so
-                            // it throws while another process still has the file open. The catch
+                            // Reading that shares only reading throws while another process is
+                            // still writing the file, while read-only files open. The catch
                             // below logs it, and the file is tried again on the next scan. Files
                             // of 1024 bytes or less are skipped until they grow.
-                            using (System.IO.FileStream thumbFile = System.IO.File.Open(file, System.IO.FileMode.Open))
+                            using (System.IO.FileStream thumbFile = System.IO.File.Open(file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                             {
                                 if (thumbFile.CanRead && thumbFile.Length > 1024)
                                 {

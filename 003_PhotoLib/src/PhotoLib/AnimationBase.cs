@@ -6,7 +6,8 @@ namespace PhotoLib
 {
     /// <summary>
     /// Base for animations of one double value on a named element. It holds the element, the start
-    /// and end values and the storyboard, and on completion pins the property to its end value.
+    /// and end values and the storyboard, and on completion pins the property to the value it
+    /// finished at: the end value, or the start value when Reverse plays it back.
     /// </summary>
     public class AnimationBase
     {
@@ -116,8 +117,9 @@ namespace PhotoLib
             // Set the value for the property being animated - so when
             // the animation disappears, the entity in question doesn't
             // jump back to its original state; this will insure that it
-            // does not since it gets set to the ending animation value.
-            element.SetValue(dp, end);
+            // does not since it gets set to the value the animation
+            // finished at, which is the start value after an auto-reverse.
+            element.SetValue(dp, Reverse ? start : end);
         }
         #endregion
 

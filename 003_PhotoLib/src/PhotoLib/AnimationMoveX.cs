@@ -75,9 +75,9 @@ namespace PhotoLib
 
                 myTransformGroup = (TransformGroup)element.RenderTransform;
                 transT = (TranslateTransform)myTransformGroup.Children[1];
-                // With the animation gone, this local value keeps the element at end instead of
-                // snapping back.
-                transT.X = end;
+                // With the animation gone, this local value keeps the element where it finished
+                // instead of snapping back.
+                transT.X = Reverse ? start : end;
 
             }
             catch(Exception ex)

@@ -75,9 +75,9 @@ namespace PhotoLib
                 //// Grab the scale and udpate it manually.
                 myTransformGroup = (TransformGroup)element.RenderTransform;
                 scaleT = (ScaleTransform)myTransformGroup.Children[0];
-                // With the animation gone, this local value keeps the scale at end instead of
-                // snapping back.
-                scaleT.ScaleY = end;
+                // With the animation gone, this local value keeps the scale where it finished
+                // instead of snapping back.
+                scaleT.ScaleY = Reverse ? start : end;
 
             }
             catch (Exception ex)

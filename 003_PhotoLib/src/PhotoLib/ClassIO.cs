@@ -13,16 +13,24 @@ namespace PhotoLib
 {
     public class ClassIO
     {
+        /// <summary>
+        /// One generator for every call, so calls in quick succession do not share a time-based
+        /// seed; it is locked because Random is not thread-safe.
+        /// </summary>
+        static Random random = new Random();
+
         static public String GenerateRandomStr(int len)
         {
             string chars = "0123456789abcdefghijklmnopqrstuvwxyz";
             string output = String.Empty;
-            Random random = new Random();
 
-            for(int k = 0; k < len; k++)
+            lock (random)
             {
-                // Random.Next's upper bound is exclusive, so indexes run from 0 to 34.
-                output += chars[random.Next(chars.Length - 1)];
+                for(int k = 0; k < len; k++)
+                {
+                    // Random.Next's upper bound is exclusive, so indexes run from 0 to 35.
+                    output += chars[random.Next(chars.Length)];
+                }
             }
             return output;
         }
@@ -81,16 +89,16 @@ namespace PhotoLib
             {
                 // fail quietly here
             }
-            // Each failed pass adds 2 to time, so maxSeconds 5 gives loopCount 50 and about 25
+            // Each failed pass adds 1 to time, so maxSeconds 5 gives loopCount 50 and about 50
             // passes of roughly 110 ms before returning false.
             int loopCount = (maxSeconds * 1000) / delayTime;  // repeat loop until file size is stable, or give up
             do
             {
                 try
                 {
-                    // This open fails while another process holds the file, and that pass counts
-                    // as unstable.
-                    FileStream fs = File.Open(fileName, FileMode.Open);
+                    // This open fails while another process is writing the file, and that pass
+                    // counts as unstable. Read-only files and readers that share reading pass.
+                    FileStream fs = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                     if (fs != null)
                     {
                         if (fs.Length > 0)
@@ -117,7 +125,6 @@ namespace PhotoLib
                         return false;
                     }
                 }
-                time++;
                 Thread.Sleep(10); // short pause between file size polling
             } while (!success);
             return true;
@@ -337,21 +344,25 @@ namespace PhotoLib
                 logPath = Path.Combine(ClassIO.AppDataFolder, "logfile.txt");
             }
 
-            if (File.Exists(logPath))
+            // The same lock as WriteLine, so the two never open the file at once.
+            lock (logLock)
             {
-                // This text is always added, making the file longer over time
-                // if it is not deleted.
-                using (StreamWriter sw = File.AppendText(logPath))
+                if (File.Exists(logPath))
                 {
-                    // Unlike WriteLine, no timestamp or newline is added.
-                    sw.Write(theMessage);
+                    // This text is always added, making the file longer over time
+                    // if it is not deleted.
+                    using (StreamWriter sw = File.AppendText(logPath))
+                    {
+                        // Unlike WriteLine, no timestamp or newline is added.
+                        sw.Write(theMessage);
+                    }
                 }
-            }
-            else
-            {
-                using (StreamWriter sw = new StreamWriter(logPath))
+                else
                 {
-                    sw.Write(theMessage);
+                    using (StreamWriter sw = new StreamWriter(logPath))
+                    {
+                        sw.Write(theMessage);
+                    }
                 }
             }
 

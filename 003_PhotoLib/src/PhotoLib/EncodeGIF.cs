@@ -26,7 +26,7 @@ namespace PhotoLib
 
 		protected FileStream outputStream;
 		/// <summary>
-		/// Stays -1 unless Begin gets a non-zero gifRepeat; only a value of 0 or more makes
+		/// Stays -1 unless Begin gets a gifRepeat of 0 or more; only a value of 0 or more makes
 		/// AddFrame write the loop extension.
 		/// </summary>
 		protected int repeat = -1;							// no repeat
@@ -43,7 +43,7 @@ namespace PhotoLib
 		/// Start a new animaged gif encoding
 		/// </summary>
 		/// <param name="file">The filename to save</param>
-		/// <param name="gifRepeat">Whether or the animation repeats</param>
+		/// <param name="gifRepeat">How often the animation repeats: 0 forever, a negative value never</param>
 		/// <param name="frameDelay">The delay between each frame</param>
 		/// <param name="sampleSize">The sample size used for anaylizing the frames</param>
 		/// <returns></returns>
@@ -51,9 +51,9 @@ namespace PhotoLib
 		{
 			sample = sampleSize;
 			delay = frameDelay;
-			// A gifRepeat of 0 leaves repeat at -1, and a negative one sets it negative, so only a
-			// positive count produces a loop block.
-			if (gifRepeat != 0)
+			// A negative gifRepeat leaves repeat at -1, so no loop block is written; 0 loops
+			// forever.
+			if (gifRepeat >= 0)
 			{
 				repeat = gifRepeat;
 			}
@@ -91,6 +91,7 @@ namespace PhotoLib
 			if ((image == null) || !encodingStarted)
 				return;
 
+			long frameStart = outputStream.Position;
 			try
 			{
 				width = image.Width;
@@ -126,8 +127,12 @@ namespace PhotoLib
 				WritePixels();			// encoded image data
 				firstFrame = false;
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
+				// A frame that fails partway is cut off again, so the file stays a valid GIF
+				// without it, and the caller learns of the failure.
+				outputStream.SetLength(frameStart);
+				throw;
 			}
 		}
 
@@ -451,15 +456,26 @@ namespace PhotoLib
 			// checked; frames are just skipped if it failed.
 			encoder.Begin(outFile, repeatCount, (int)(delayBetweenFrames.TotalMilliseconds / 10), 5);
 
-			filePaths.ForEach(f =>
+			// A file that cannot be read stops the GIF there; it is still closed and the frames
+			// and overlay released before the error reaches the caller.
+			try
 			{
-				AddImage(f, rotation, maxWidth, maxHeight, overlayImage, encoder, quantizer, ditherer);
-			});
+				filePaths.ForEach(f =>
+				{
+					AddImage(f, rotation, maxWidth, maxHeight, overlayImage, encoder, quantizer, ditherer);
+				});
+			}
+			finally
+			{
+				encoder.End();
 
-			encoder.End();
+				disposeList.ForEach(i => i.Dispose());
+				disposeList.Clear();
 
-			disposeList.ForEach(i => i.Dispose());
-			disposeList.Clear();
+				// The overlay belongs to this call; the next call loads its own, or none.
+				overlayImage?.Dispose();
+				overlayImage = null;
+			}
 
 			GC.Collect(); // Because we later remove the gif file.
 		}

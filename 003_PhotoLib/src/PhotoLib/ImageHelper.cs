@@ -113,7 +113,7 @@ namespace PhotoLib
 
                     var bi = new BitmapImage();
                     bi.BeginInit();
-                    bi.UriSource = new Uri(watermarkPath);
+                    bi.UriSource = new Uri(Path.GetFullPath(watermarkPath));
                     // Only the width is set, so decoding keeps the watermark's own aspect ratio.
                     // Stretch.Fill then fits it to the output size.
                     bi.DecodePixelWidth = sizeX;
@@ -143,8 +143,10 @@ namespace PhotoLib
                 image.Source = null;
                 tb.Source = null;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // No output file is written; the reason goes to the log.
+                ClassIO.Log("ProcessImage " + inPath + ": " + e.Message);
             }
         }
 
@@ -208,7 +210,7 @@ namespace PhotoLib
 
                 var bi = new BitmapImage();
                 bi.BeginInit();
-                bi.UriSource = new Uri(watermarkPath);
+                bi.UriSource = new Uri(Path.GetFullPath(watermarkPath));
                 bi.DecodePixelWidth = sizeX;
                 bi.EndInit();
                 watermark.Source = bi;
@@ -377,16 +379,17 @@ namespace PhotoLib
                         int offsetY = 0;
 
                         // Takes a centered square from the longer dimension. For example,
-                        // 4000x3000 gives offsetX 499 and a 3000x3000 square.
+                        // 4000x3000 gives offsetX 499 and a 3000x3000 square. The half is rounded
+                        // up, so a difference of one pixel gives 0, not -1.
                         if (originalWidth > originalHeight)
                         {
-                            offsetX = (originalWidth - originalHeight)/2;
+                            offsetX = (originalWidth - originalHeight + 1)/2;
                             offsetX--;
                             originalWidth = originalHeight;
                         }
                         else if (originalHeight > originalWidth)
                         {
-                            offsetY = (originalHeight - originalWidth)/2;
+                            offsetY = (originalHeight - originalWidth + 1)/2;
                             offsetY--;
                             originalHeight = originalWidth;
                         }
@@ -445,11 +448,18 @@ namespace PhotoLib
             BitmapImage image = null;
             try
             {
-                // The returned frame reads from this stream, so the stream is not disposed here.
-                var p = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                var pngDecoder = new PngBitmapDecoder(p, BitmapCreateOptions.PreservePixelFormat,
-                    BitmapCacheOption.Default);
-                return pngDecoder.Frames[0];
+                // OnLoad decodes the whole image before the stream is closed, so the file stays
+                // free. The frame is then scaled to fit maxX by maxY.
+                using (var p = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    var pngDecoder = new PngBitmapDecoder(p, BitmapCreateOptions.PreservePixelFormat,
+                        BitmapCacheOption.OnLoad);
+                    var frame = pngDecoder.Frames[0];
+                    int sizeX = frame.PixelWidth;
+                    int sizeY = frame.PixelHeight;
+                    AspectResize(ref sizeX, ref sizeY, maxX, maxY);
+                    return frame.Resize(sizeX, sizeY);
+                }
             }
             catch (Exception)
             {
@@ -466,7 +476,12 @@ namespace PhotoLib
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapsource));
                 enc.Save(outStream);
-                bitmap = new Bitmap(outStream);
+                // GDI+ reads from a bitmap's stream for as long as the bitmap lives, so the result
+                // is a copy that does not need outStream.
+                using (Bitmap streamed = new Bitmap(outStream))
+                {
+                    bitmap = new Bitmap(streamed);
+                }
             }
 
             return bitmap;

@@ -625,8 +625,7 @@ namespace PhotoLib
                 if (hue < 0.0f)
                     hue += 360.0f;
 
-                // A negative hue makes Math.Floor give -1 in ToRGB. The byte cast turns that into
-                // 255, which hits the default case and leaves the RGB unchanged.
+                // ToRGB turns a negative hue back into 0-360 before picking the sector.
                 if (hue > 300.0f)
                     hue -= 360.0f;
             }
@@ -641,15 +640,18 @@ namespace PhotoLib
                 }
 
                 // i is the 60-degree sector and f the position inside it. For example, hue 90
-                // gives i = 1 and f = 0.5.
-                int i = (int)Math.Floor(hue / 60.0f);
-                float f = (hue / 60.0f) - i;
+                // gives i = 1 and f = 0.5. The hue is first wrapped into 0-360, so -30 and 330
+                // land in the same sector.
+                float h = hue % 360.0f;
+                if (h < 0.0f)
+                    h += 360.0f;
+                int i = (int)Math.Floor(h / 60.0f);
+                float f = (h / 60.0f) - i;
                 float p = colorValue * (1.0f - saturation);
                 float q = colorValue * (1.0f - (f * saturation));
                 float t = colorValue * (1.0f - (saturation * (1.0f - f)));
 
-                // Cases 0-5 follow the standard HSV sector table. Any other value, including a hue
-                // of exactly 360 (i = 6), keeps the previous RGB.
+                // Cases 0-5 follow the standard HSV sector table.
                 switch ((byte)i)
                 {
                     case 0:
@@ -1094,9 +1096,10 @@ namespace PhotoLib
                     // The pointer is advanced only on a miss, because a match returns at once.
                     if (p[2] == red && p[1] == green && p[0] == blue)
                     {
-                        // The bitmap is unlocked before this early return, as it is on the normal
-                        // path.
+                        // The bitmap is unlocked and released before this early return, as it is
+                        // on the normal path.
                         b.UnlockBits(bmData);
+                        b.Dispose();
                         return new Point(x, y);
                     }
                     else
@@ -1107,6 +1110,7 @@ namespace PhotoLib
                 p += nOffset;
             }
             b.UnlockBits(bmData);
+            b.Dispose();
             return threshold;
 
         }
@@ -1219,8 +1223,7 @@ namespace PhotoLib
                     // Do the changes on the image
                     l = hlsRgb.ColorValue + colorValue;
                     s = hlsRgb.Saturation + saturation;
-                    // A summed hue near 360 can wrap to a value that lands on i = 6 or -1 in
-                    // ToRGB. Those pixels keep their old RGB.
+                    // A summed hue outside 0-360 is wrapped back into it by ToRGB.
                     h = hlsRgb.Hue + hue;
                     hlsRgb.HSV(h, l, s);
 

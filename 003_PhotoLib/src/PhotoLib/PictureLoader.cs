@@ -50,7 +50,8 @@ namespace PhotoLib
             object result = null;
             DependencyObject targetObject = (serviceProvider.GetService(typeof(IProvideValueTarget)) as IProvideValueTarget).TargetObject as DependencyObject;
 
-            if (System.ComponentModel.DesignerProperties.GetIsInDesignMode(targetObject))
+            // A target that is not a DependencyObject, as inside a template, is not in design mode.
+            if (targetObject != null && System.ComponentModel.DesignerProperties.GetIsInDesignMode(targetObject))
             {
             }
             else

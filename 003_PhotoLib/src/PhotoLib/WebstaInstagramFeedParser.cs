@@ -22,6 +22,9 @@ namespace PhotoLib
         if (foundUri != -1)
         {
           var closeQuote = xml.IndexOf("\"", foundUri);
+          // A URL with no closing quote is cut off, so the scan ends there.
+          if (closeQuote == -1)
+            break;
           var uriStr = xml.Substring(foundUri, closeQuote - foundUri);
           var uri = new Uri(uriStr);
           p.Images.Add(uri);
