@@ -48,7 +48,7 @@ namespace PhotoLib
                 // Memory is cleared only when the file removal did not throw.
                 cachedEmails.Clear();
             }
-            catch(Exception tryDelete)
+            catch(Exception)
             {
                 return;
             }

@@ -85,7 +85,7 @@ namespace PhotoLib
                 if (fi.Exists && fi.LastWriteTime < DateTime.Now.Subtract(new TimeSpan(0, 60, 0)))
                     return true; // was written over an hour ago, assume it's stable now
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // fail quietly here
             }
@@ -112,7 +112,7 @@ namespace PhotoLib
                             success = true; // got it!
                     }
                 }
-                catch (Exception readFail)
+                catch (Exception)
                 {
                     // No biggie, try again later
                 }
@@ -203,7 +203,6 @@ namespace PhotoLib
                 xmlSerializer = new XmlSerializer(theType);
                 MemoryStream memoryStream = new MemoryStream();
                 xmlSerializer.Serialize(memoryStream, theClass);
-                int size = (int)memoryStream.Length;
                 // Replaces the whole file; failures are only logged.
                 File.WriteAllBytes(fileName, memoryStream.ToArray());
             }
@@ -215,7 +214,6 @@ namespace PhotoLib
 
         public static Object ReadClassFileJSON(string fileName, System.Type theType)
         {
-            object obj = null;
             if (fileName == "")
             {
                 return null;
@@ -242,7 +240,7 @@ namespace PhotoLib
                 Trace.WriteLine("***    Reason: " + ex.Message);
                 ClassIO.WriteLine(null, string.Format("ERROR: ReadClassFile {0}", ex.Message), true);
             }
-            return obj;
+            return null;
         }
 
 
@@ -382,7 +380,7 @@ namespace PhotoLib
                 {
                     System.IO.File.Delete(file);
                 }
-                catch (Exception fileProblem)
+                catch (Exception)
                 {
                     WriteLine(null, "Error deleting file: " + file, false);
                     success = false;
@@ -431,7 +429,7 @@ namespace PhotoLib
                     {
                         handled = false;
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         handled = false;
                     }

@@ -42,8 +42,8 @@ namespace PhotoLib
         public static void Execute(Action anAction, double afterInterval, Dispatcher dispatcher)
         {
             //--> Interval in milliseconds
-            DelayedExecution awc = new DelayedExecution();
-            awc.Start(afterInterval, anAction, dispatcher);
+            DelayedExecution execution = new DelayedExecution();
+            execution.Start(afterInterval, anAction, dispatcher);
         }
     }
 }

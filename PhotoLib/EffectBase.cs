@@ -24,16 +24,14 @@ namespace PhotoLib
 
         public EffectBase(string name)
         {
-            string codeName = name;
-
-            this.Name = codeName;
+            this.Name = name;
 
 
             // When two types use the same name, the first one registered keeps it. Add never
             // throws for a duplicate.
-            if (!sEffects.ContainsKey(codeName))
+            if (!sEffects.ContainsKey(name))
             {
-                sEffects.Add(codeName, GetType());
+                sEffects.Add(name, GetType());
             }
         }
 
@@ -71,8 +69,7 @@ namespace PhotoLib
             // registers it. Unknown names give null.
             if (string.IsNullOrWhiteSpace(effectName))
             {
-                var x = new EffectNone();
-                effectName = x.Name;
+                effectName = new EffectNone().Name;
             }
 
             if (sEffects.ContainsKey(effectName))

@@ -153,7 +153,7 @@ namespace PhotoLib
 				outputStream.Close();
 				encodingStarted = false;
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 			}
 		}
@@ -524,8 +524,7 @@ namespace PhotoLib
 				// which AnalyzePixels needs.
 				using (Bitmap bmp = outImg)
 				{
-					Image img2 = SmartPaletteQuantizer.Helpers.ImageBuffer.QuantizeImage(bmp, quantizer, ditherer, 256, 1);
-					outImg = img2 as Bitmap;
+					outImg = SmartPaletteQuantizer.Helpers.ImageBuffer.QuantizeImage(bmp, quantizer, ditherer, 256, 1) as Bitmap;
 				}
 
 				// If the quantizer result is not a Bitmap, outImg is null and AddFrame ignores it.

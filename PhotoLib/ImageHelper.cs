@@ -227,7 +227,7 @@ namespace PhotoLib
 
             if (!string.IsNullOrWhiteSpace(watermarkText)) //if watermark text is supplied
             {
-                TextBlock tb1 = new TextBlock
+                TextBlock textBlock = new TextBlock
                 {
                     Text = watermarkText,
                     Foreground = Brushes.Black,
@@ -248,7 +248,7 @@ namespace PhotoLib
                 Viewbox vb = new Viewbox
                 {
                     Margin = new Thickness(20),
-                    Child = tb1
+                    Child = textBlock
                 };
                 grid.Children.Add(vb);
             }
@@ -445,7 +445,6 @@ namespace PhotoLib
 
         public static ImageSource GetThumbnailClonePNG(string fileName, int maxX, int maxY)
         {
-            BitmapImage image = null;
             try
             {
                 // OnLoad decodes the whole image before the stream is closed, so the file stays
@@ -465,7 +464,7 @@ namespace PhotoLib
             {
             }
 
-            return image;
+            return null;
         }
 
         public static Bitmap _bitmapFromSource(BitmapSource bitmapsource)
@@ -565,9 +564,9 @@ namespace PhotoLib
                 group.Children.Add(dr);
 
             var drawingVisual = new DrawingVisual();
-            DrawingContext r = drawingVisual.RenderOpen();
-            r.DrawDrawing(group);
-            r.Close();
+            DrawingContext dc = drawingVisual.RenderOpen();
+            dc.DrawDrawing(group);
+            dc.Close();
 
             var target = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Default);
             target.Render(drawingVisual);
@@ -613,11 +612,11 @@ namespace PhotoLib
 
         public static void EXIFRotateImage(System.Drawing.Image img)
         {
-            // 274 is the EXIF Orientation tag. Values 1 to 8 map to the standard flip and rotate
+            // Values 1 to 8 of the EXIF Orientation tag map to the standard flip and rotate
             // combinations, and any other value leaves the pixels as they are.
-            if (Array.IndexOf(img.PropertyIdList, 274) > -1)
+            if (Array.IndexOf(img.PropertyIdList, ImageUtil.ExifOrientationId) > -1)
             {
-                var orientation = (int) img.GetPropertyItem(274).Value[0];
+                var orientation = (int) img.GetPropertyItem(ImageUtil.ExifOrientationId).Value[0];
                 switch (orientation)
                 {
                     case 1:
@@ -649,7 +648,7 @@ namespace PhotoLib
                 // The tag is removed after the pixels are turned, so viewers that honor EXIF do
                 // not rotate the image a second time. The tag is also removed when the value is
                 // unknown.
-                img.RemovePropertyItem(274);
+                img.RemovePropertyItem(ImageUtil.ExifOrientationId);
             }
         }
 

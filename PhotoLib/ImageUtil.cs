@@ -22,7 +22,7 @@ namespace PhotoLib
         /// <summary>
         /// EXIF property id of the image orientation tag
         /// </summary>
-        private const int ExifOrientationId = 274;
+        internal const int ExifOrientationId = 274;
 
         #region HLSRGB Struct
 
@@ -896,8 +896,8 @@ namespace PhotoLib
                         // crosses the boundary misses pixels on the other side.
                         if (hlsRgb.Hue >= chromaRanges[r].hLow && hlsRgb.Hue <= chromaRanges[r].hHigh)
                         {
-                            bool tmpLum = hlsRgb.Luminance >= chromaRanges[r].lLow && hlsRgb.Luminance <= chromaRanges[r].lHigh;
-                            if (hlsRgb.Saturation >= chromaRanges[r].sLow && hlsRgb.Saturation <= chromaRanges[r].sHigh && tmpLum)
+                            bool inLumRange = hlsRgb.Luminance >= chromaRanges[r].lLow && hlsRgb.Luminance <= chromaRanges[r].lHigh;
+                            if (hlsRgb.Saturation >= chromaRanges[r].sLow && hlsRgb.Saturation <= chromaRanges[r].sHigh && inLumRange)
                             {
                                 issetAsAlpha = true;
                             }
@@ -952,16 +952,16 @@ namespace PhotoLib
 
             // For bitmaps above 24bpp, need to skip over Alpha byte.
             int nOffset = stride - b.Width * 4;
-            int BMPHeight = b.Height / 2;
-            int BMPWidith = b.Width / 2;
+            int halfHeight = b.Height / 2;
+            int halfWidth = b.Width / 2;
             for (int y = 0; y < b.Height; ++y)
             {
                 // The comparisons are strict, so the middle row and column belong to the top and
                 // left quadrants.
-                bot = y > BMPHeight;
+                bot = y > halfHeight;
                 for (int x = 0; x < b.Width; ++x)
                 {
-                    right = x > BMPWidith;
+                    right = x > halfWidth;
                     if (bot == false)
                     {
                         if (right)
@@ -1080,7 +1080,7 @@ namespace PhotoLib
             // at 96 dpi.
             Bitmap b = ToWinFormsBitmap(image, (int)image.Width, (int)image.Height);
 
-            Point threshold = new System.Drawing.Point(-1, -1);
+            Point notFound = new System.Drawing.Point(-1, -1);
 
             BitmapData bmData = b.LockBits(new System.Drawing.Rectangle(0, 0, b.Width, b.Height),
                                             ImageLockMode.ReadWrite,
@@ -1111,7 +1111,7 @@ namespace PhotoLib
             }
             b.UnlockBits(bmData);
             b.Dispose();
-            return threshold;
+            return notFound;
 
         }
 
@@ -1143,8 +1143,7 @@ namespace PhotoLib
                 {
                     // hls and ranges are filled in the same order, so index r refers to the same
                     // entry in both lists.
-                    HLSRGB t = new HLSRGB(v.ChromaColor);
-                    hls.Add(t);
+                    hls.Add(new HLSRGB(v.ChromaColor));
                     ranges.Add(v);
                 }
             }
@@ -1208,8 +1207,8 @@ namespace PhotoLib
             int stride = bmData.Stride;
             System.IntPtr Scan0 = bmData.Scan0;
 
-            float l, s, h;
-            HSVRGB hlsRgb = new HSVRGB();
+            float v, s, h;
+            HSVRGB hsvRgb = new HSVRGB();
 
             byte* p = (byte*)(void*)Scan0;
             int nOffset = stride - b.Width * 3;
@@ -1218,19 +1217,19 @@ namespace PhotoLib
                 for (int x = 0; x < b.Width; ++x)
                 {
                     // Get RGB from pixel
-                    hlsRgb.RGB(p[2], p[1], p[0]);
+                    hsvRgb.RGB(p[2], p[1], p[0]);
 
                     // Do the changes on the image
-                    l = hlsRgb.ColorValue + colorValue;
-                    s = hlsRgb.Saturation + saturation;
+                    v = hsvRgb.ColorValue + colorValue;
+                    s = hsvRgb.Saturation + saturation;
                     // A summed hue outside 0-360 is wrapped back into it by ToRGB.
-                    h = hlsRgb.Hue + hue;
-                    hlsRgb.HSV(h, l, s);
+                    h = hsvRgb.Hue + hue;
+                    hsvRgb.HSV(h, v, s);
 
                     // Assign changes
-                    p[2] = hlsRgb.Red;
-                    p[1] = hlsRgb.Green;
-                    p[0] = hlsRgb.Blue;
+                    p[2] = hsvRgb.Red;
+                    p[1] = hsvRgb.Green;
+                    p[0] = hsvRgb.Blue;
                     p += 3;
                 }
                 p += nOffset;

@@ -70,7 +70,7 @@ namespace PhotoLib
           lastSyndicationFeed = rssFormatter;
         }
       }
-      catch (Exception e)
+      catch (Exception)
       {
         // An unreadable or unrecognised feed gives an empty Podcast with an empty Images list,
         // never null.
