@@ -21,7 +21,7 @@ using Bitmap = System.Drawing.Bitmap;
 using Pen = System.Drawing.Pen;
 using GraphicsUnit = System.Drawing.GraphicsUnit;
 using TextBlock = System.Windows.Controls.TextBlock;
-using Size2 = System.Windows.Size;
+using WindowsSize = System.Windows.Size;
 
 namespace MosaicWallShared
 {
@@ -131,7 +131,7 @@ namespace MosaicWallShared
                         Directory.CreateDirectory(SourceTileFolder);
                     }
 
-                    this.ColorMap = ImageProcessing.ImageProcessing.CreateMapAndTiles(SourceTileRoot, SourceTileFolder, resized, (int)outSizeX, (int)outSizeY, NumTilesX, NumTilesY);
+                    this.ColorMap = ImageProcessing.ImageProcessing.CreateMapAndTiles(SourceTileRoot, SourceTileFolder, resized, outSizeX, outSizeY, NumTilesX, NumTilesY);
                     // One empty tile per grid cell, so later index lookups stay within NumTilesX *
                     // NumTilesY. Placing starts again at the first of them.
                     int numTiles = NumTilesX * NumTilesY;
@@ -254,9 +254,9 @@ namespace MosaicWallShared
             {
                 // out of tiles that remain to be filled, get one randomly then assign the image
                 // correct place will have occured
-                Random random3 = new Random();
+                Random random = new Random();
                 // Random.Next(max) excludes max, so every candidate can be picked.
-                int n = random3.Next(freeTiles.Count);
+                int n = random.Next(freeTiles.Count);
 
                 int index = freeTiles[n].index;
                 // Turns the row-major index back into row and column: with 10 columns, index 23
@@ -304,8 +304,7 @@ namespace MosaicWallShared
             }
 
             int n = new Random().Next(unusedTiles.Count);
-            var mt = this.FillMosaicTile(unusedTiles[n], library);
-            return mt;
+            return this.FillMosaicTile(unusedTiles[n], library);
 
 
         }
@@ -429,7 +428,7 @@ namespace MosaicWallShared
             return indexOf;
         }
 
-        private static int GetBestImageIndex2(ConcurrentObservableCollection<ImageInfo> library, ColorMapElement cTL, ColorMapElement cTR, ColorMapElement cBL, ColorMapElement cBR)
+        private static int GetBestImageIndexByAverage(ConcurrentObservableCollection<ImageInfo> library, ColorMapElement cTL, ColorMapElement cTR, ColorMapElement cBL, ColorMapElement cBR)
         {
             double dist = Double.MaxValue;
             int indexOf = 0;
@@ -487,8 +486,7 @@ namespace MosaicWallShared
             var g = (cTL.G + cTR.G + cBL.G + cBR.G) / 4;
             var b = (cTL.B + cTR.B + cBL.B + cBR.B) / 4;
 
-            var c = new System.Windows.Media.Color() { R = (byte)r, G = (byte)g, B = (byte)b };
-            return c;
+            return new System.Windows.Media.Color() { R = (byte)r, G = (byte)g, B = (byte)b };
         }
 
         /// <summary>
@@ -553,16 +551,15 @@ namespace MosaicWallShared
             c.Background = Brushes.White;
 
             Image imgTile = null;
-            Image imgColorOverlay = null;
-            Image imgColorOverlay2 = null;
+            Image imgOverlay = null;
 
             // add bg overlay image if we specified one
             if (!string.IsNullOrWhiteSpace(overlay) && File.Exists(overlay) && overlayOpacity > 0)
             {
-                imgColorOverlay2 = LoadLayer(overlay, overlayOpacity, sizeX, sizeY, rotation);
-                if (imgColorOverlay2 != null)
+                imgOverlay = LoadLayer(overlay, overlayOpacity, sizeX, sizeY, rotation);
+                if (imgOverlay != null)
                 {
-                    c.Children.Add(imgColorOverlay2);
+                    c.Children.Add(imgOverlay);
                 }
             }
 
@@ -586,67 +583,67 @@ namespace MosaicWallShared
                 var halfX = sizeX / 2;
                 var halfY = sizeY / 2;
 
-                var rect1 = new Canvas();
-                rect1.Background = new SolidColorBrush(cUL);
-                rect1.Margin = new System.Windows.Thickness(0);
-                Canvas.SetLeft(rect1, 0);
-                Canvas.SetTop(rect1, 0);
-                rect1.Width = halfX;
-                rect1.Height = halfY;
-                rect1.Opacity = (float)colorOverlayOpacity / 100f;
-                c.Children.Add(rect1);
+                var rectUL = new Canvas();
+                rectUL.Background = new SolidColorBrush(cUL);
+                rectUL.Margin = new System.Windows.Thickness(0);
+                Canvas.SetLeft(rectUL, 0);
+                Canvas.SetTop(rectUL, 0);
+                rectUL.Width = halfX;
+                rectUL.Height = halfY;
+                rectUL.Opacity = (float)colorOverlayOpacity / 100f;
+                c.Children.Add(rectUL);
 
-                var rect2 = new Canvas();
-                rect2.Background = new SolidColorBrush(cUR);
-                Canvas.SetLeft(rect2, halfX);
-                Canvas.SetTop(rect2, 0);
-                rect2.Margin = new System.Windows.Thickness(0);
-                rect2.Width = halfX;
-                rect2.Height = halfY;
-                rect2.Opacity = (float)colorOverlayOpacity / 100f;
-                c.Children.Add(rect2);
+                var rectUR = new Canvas();
+                rectUR.Background = new SolidColorBrush(cUR);
+                Canvas.SetLeft(rectUR, halfX);
+                Canvas.SetTop(rectUR, 0);
+                rectUR.Margin = new System.Windows.Thickness(0);
+                rectUR.Width = halfX;
+                rectUR.Height = halfY;
+                rectUR.Opacity = (float)colorOverlayOpacity / 100f;
+                c.Children.Add(rectUR);
 
-                var rect3 = new Canvas();
-                rect3.Background = new SolidColorBrush(cBL);
-                Canvas.SetTop(rect3, halfY);
-                Canvas.SetLeft(rect3, 0);
-                rect3.Margin = new System.Windows.Thickness(0);
-                rect3.Width = halfX;
-                rect3.Height = halfY;
-                rect3.Opacity = (float)colorOverlayOpacity / 100f;
-                c.Children.Add(rect3);
+                var rectBL = new Canvas();
+                rectBL.Background = new SolidColorBrush(cBL);
+                Canvas.SetTop(rectBL, halfY);
+                Canvas.SetLeft(rectBL, 0);
+                rectBL.Margin = new System.Windows.Thickness(0);
+                rectBL.Width = halfX;
+                rectBL.Height = halfY;
+                rectBL.Opacity = (float)colorOverlayOpacity / 100f;
+                c.Children.Add(rectBL);
 
-                var rect4 = new Canvas();
-                rect4.Background = new SolidColorBrush(cBR);
-                Canvas.SetLeft(rect4, halfX);
-                rect4.Margin = new System.Windows.Thickness(0);
-                Canvas.SetTop(rect4, halfY);
-                rect4.Width = halfX;
-                rect4.Height = halfY;
-                rect4.Opacity = (float)colorOverlayOpacity / 100f;
-                c.Children.Add(rect4);
+                var rectBR = new Canvas();
+                rectBR.Background = new SolidColorBrush(cBR);
+                Canvas.SetLeft(rectBR, halfX);
+                rectBR.Margin = new System.Windows.Thickness(0);
+                Canvas.SetTop(rectBR, halfY);
+                rectBR.Width = halfX;
+                rectBR.Height = halfY;
+                rectBR.Opacity = (float)colorOverlayOpacity / 100f;
+                c.Children.Add(rectBR);
             }
 
             if (!string.IsNullOrWhiteSpace(textOverlay))
             {
-                TextBlock tb2 = new TextBlock();
-                tb2.Text = textOverlay;
+                TextBlock textBlock = new TextBlock();
+                textBlock.Text = textOverlay;
                 // TextOverlayColor is expected to be six hex digits; "#FF" is put in front to make
                 // it fully opaque.
-                tb2.Foreground = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF" + MosaicWallConfig.Settings.TextOverlayColor));
-                tb2.FontSize = textOverlayFontSize;
-                tb2.Opacity = textOpacity / 100.0f;
-                tb2.Margin = new System.Windows.Thickness(15);
-                tb2.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
-                tb2.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-                tb2.Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 0, Color = System.Windows.Media.Colors.Gray, ShadowDepth = 1.5 };
+                textBlock.Foreground = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF" + MosaicWallConfig.Settings.TextOverlayColor));
+                textBlock.FontSize = textOverlayFontSize;
+                textBlock.Opacity = textOpacity / 100.0f;
+                textBlock.Margin = new System.Windows.Thickness(15);
+                textBlock.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
+                textBlock.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                textBlock.Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 0, Color = System.Windows.Media.Colors.Gray, ShadowDepth = 1.5 };
 
-                c.Children.Add(tb2);
+                c.Children.Add(textBlock);
             }
 
             // A Canvas that is not shown in a window has to be measured and arranged before
             // RenderTargetBitmap can draw it.
-            Size2 size = new Size2(sizeX, sizeY);
+            WindowsSize size = new WindowsSize(sizeX, sizeY);
             c.Measure(size);
             c.Arrange(new System.Windows.Rect(0, 0, sizeX, sizeY));
 
@@ -671,13 +668,9 @@ namespace MosaicWallShared
             {
                 imgTile.Source = null;
             }
-            if (imgColorOverlay != null)
+            if (imgOverlay != null)
             {
-                imgColorOverlay.Source = null;
-            }
-            if (imgColorOverlay2 != null)
-            {
-                imgColorOverlay2.Source = null;
+                imgOverlay.Source = null;
             }
         }
 
@@ -770,7 +763,7 @@ namespace MosaicWallShared
         public void CreateGrid(string filename, int imageSizeX, int imageSizeY)
         {
             Bitmap bmp = null;
-            Graphics gDebug = null;
+            Graphics gridGraphics = null;
             Pen gPen = null;
             try
             {
@@ -781,8 +774,8 @@ namespace MosaicWallShared
                 tileSize.Width = (int)((double)imageSizeX / (double)NumTilesX);
                 tileSize.Height = (int)((double)imageSizeY / (double)NumTilesY);
 
-                gDebug = Graphics.FromImage(bmp);
-                gDebug.FillRectangle(System.Drawing.Brushes.Black, 0, 0, imageSizeX, imageSizeY);
+                gridGraphics = Graphics.FromImage(bmp);
+                gridGraphics.FillRectangle(System.Drawing.Brushes.Black, 0, 0, imageSizeX, imageSizeY);
 
                 using (Font font = new Font(System.Drawing.SystemFonts.DefaultFont.FontFamily, 14, System.Drawing.FontStyle.Regular))
                 {
@@ -797,12 +790,12 @@ namespace MosaicWallShared
 
                             // Measuring with the tile width as the limit wraps long labels, so the
                             // centering uses the wrapped size.
-                            var size = gDebug.MeasureString(text, font, tileSize.Width);
+                            var size = gridGraphics.MeasureString(text, font, tileSize.Width);
 
                             Point p1 = new Point();
                             p1.X = (int)(left + (float)tileSize.Width / 2.0 - size.Width / 2.0);
                             p1.Y = (int)(top + (float)tileSize.Height / 2.0 - size.Height / 2.0);
-                            gDebug.DrawString(text, font, System.Drawing.Brushes.White, p1);
+                            gridGraphics.DrawString(text, font, System.Drawing.Brushes.White, p1);
 
                         }
                     }
@@ -817,7 +810,7 @@ namespace MosaicWallShared
                     pRight.Y = y * tileSize.Height;
                     pLeft.X = 0;
                     pLeft.Y = y * tileSize.Height;
-                    gDebug.DrawLine(gPen, pLeft, pRight);
+                    gridGraphics.DrawLine(gPen, pLeft, pRight);
                 }
 
                 Point pTop = new Point();
@@ -828,12 +821,12 @@ namespace MosaicWallShared
                     pTop.Y = 0;
                     pBottom.X = x * tileSize.Width;
                     pBottom.Y = imageSizeY;
-                    gDebug.DrawLine(gPen, pTop, pBottom);
+                    gridGraphics.DrawLine(gPen, pTop, pBottom);
                 }
 
                 // The outer border is drawn separately because the loops only draw lines at the
                 // start of each row and column.
-                gDebug.DrawRectangle(gPen, 0, 0, imageSizeX, imageSizeY);
+                gridGraphics.DrawRectangle(gPen, 0, 0, imageSizeX, imageSizeY);
 
                 bmp.Save(filename, System.Drawing.Imaging.ImageFormat.Png);
             }
@@ -844,7 +837,7 @@ namespace MosaicWallShared
             finally
             {
                 gPen?.Dispose();
-                gDebug?.Dispose();
+                gridGraphics?.Dispose();
                 bmp?.Dispose();
             }
        }

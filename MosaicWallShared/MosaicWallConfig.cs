@@ -50,7 +50,7 @@ namespace MosaicWallShared {
     bool useCrop = false;
     int mosaicPrintVertSize = 0;
     int mosaicPrintHorizSize = 0;
-    int runMode = 0;
+    int runMode = RUN_MODE_NONE;
     Rect layoutRect;
 
     int numTilesX = 0;
@@ -460,7 +460,7 @@ namespace MosaicWallShared {
         // is applied last wins. With a width of 25, MaxPhotoWidth becomes 5000 and NumTilesX
         // becomes 12, because the integer division drops the remainder.
         MaxPhotoWidth = mosaicWidth * MosaicDPI;
-        NumTilesX = (int)(mosaicWidth / 2);
+        NumTilesX = mosaicWidth / 2;
         Notify("MosaicWidth");
       }
     }
@@ -472,7 +472,7 @@ namespace MosaicWallShared {
         // Same derivation as MosaicWidth: height times MosaicDPI, and half the height as the tile
         // row count.
         MaxPhotoHeight = mosaicHeight * MosaicDPI;
-        NumTilesY = (int)(mosaicHeight / 2);
+        NumTilesY = mosaicHeight / 2;
         Notify("MosaicHeight");
       }
     }
@@ -594,7 +594,7 @@ namespace MosaicWallShared {
     #endregion
 
     public static MosaicWallConfig Load(string configFile) {
-      MosaicWallConfig saveConfig = null;
+      MosaicWallConfig loadedConfig = null;
 
       // An empty path returns a blank config without touching Settings or the recent list.
       if (string.IsNullOrEmpty(configFile)) {
@@ -603,14 +603,14 @@ namespace MosaicWallShared {
 
       try {
         if (File.Exists(configFile)) {
-          saveConfig = ClassIO.ReadClassFileJSON(configFile, typeof(MosaicWallConfig)) as MosaicWallConfig;
+          loadedConfig = ClassIO.ReadClassFileJSON(configFile, typeof(MosaicWallConfig)) as MosaicWallConfig;
         }
       }
       catch (Exception e) {
         ClassIO.WriteLine(null, string.Format("Problem loading config: {0}", e.Message), true);
       }
 
-      if (saveConfig != null) {
+      if (loadedConfig != null) {
         if (LastList == null)
           LastList = new LastConfigList();
 
@@ -621,16 +621,16 @@ namespace MosaicWallShared {
           LastList.ConfigList.Remove(existingItem);
         }
 
-        LastList.ConfigList.Insert(0, new LastConfigItem { ConfigFilename = configFile, ConfigDesc = saveConfig.ConfigName });
+        LastList.ConfigList.Insert(0, new LastConfigItem { ConfigFilename = configFile, ConfigDesc = loadedConfig.ConfigName });
         SaveLast();
 
-        saveConfig.IsNew = false;
+        loadedConfig.IsNew = false;
       }
       else
-        saveConfig = new MosaicWallConfig();
+        loadedConfig = new MosaicWallConfig();
 
-      Settings = saveConfig;
-      return saveConfig;
+      Settings = loadedConfig;
+      return loadedConfig;
     }
 
     /// <summary>
