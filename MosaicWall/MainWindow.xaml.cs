@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -27,9 +26,9 @@ namespace MosaicWall
 
         int numTilesPlaced = 0;
         /// <summary>
-        /// 1 is the home page, matching curControl set in the constructor.
+        /// The home page, matching curControl set in the constructor.
         /// </summary>
-        int curSelection = 1;
+        int curSelection = ToolPickerControl.TOOLPICKER_HOME;
 
 		/// <summary>
 		/// Marked volatile because LoadTiles replaces these references on a background thread while
@@ -99,7 +98,7 @@ namespace MosaicWall
             PrintDialog pDialog = new PrintDialog();
 
             // A cancelled or closed dialog gives false, and any printer chosen earlier is kept.
-            if ((bool)pDialog.ShowDialog().GetValueOrDefault())
+            if (pDialog.ShowDialog().GetValueOrDefault())
             {
                 printDialog = pDialog;
             }
@@ -138,7 +137,7 @@ namespace MosaicWall
             {
                 printDialog = new PrintDialog();
 
-                if ((bool)!printDialog.ShowDialog().GetValueOrDefault())
+                if (!printDialog.ShowDialog().GetValueOrDefault())
                 {
                     printDialog = null;
                     return;
@@ -331,7 +330,7 @@ namespace MosaicWall
 
         bool placeThreadSleeping = true;
 
-        async void Event_Created(object sender, FileSystemEventArgs e)
+        void Event_Created(object sender, FileSystemEventArgs e)
         {
             // Only wakes the placement loop. The new file itself is picked up by the next
             // LoadFilesForFolder scan in CreatePlacedTiles.
@@ -358,7 +357,7 @@ namespace MosaicWall
 
         #region Color Map
 
-        async Task<ImageInfo> PhotoCreated(string fileName, ConcurrentObservableCollection<ImageInfo> photoList)
+        ImageInfo PhotoCreated(string fileName, ConcurrentObservableCollection<ImageInfo> photoList)
         {
             ImageInfo retinfo = null;
 
@@ -437,8 +436,8 @@ namespace MosaicWall
                 else
                 {
                     // single index for overall cell
-                    System.Windows.Media.Color ab = m.GetTileTargetColor(tile);
-                    ImageUtil.Tint(bmpTile, ab.R, ab.G, ab.B);
+                    System.Windows.Media.Color targetColor = m.GetTileTargetColor(tile);
+                    ImageUtil.Tint(bmpTile, targetColor.R, targetColor.G, targetColor.B);
                 }
 
                 // Save the file.
@@ -502,13 +501,13 @@ namespace MosaicWall
                     {
                         // Same 2 × 2 color map cells per tile as in quad tinting. Tile col 3, row
                         // 2 uses [6..7, 4..5].
-                        int idx2 = tstTile.Col * 2;
-                        int idy = tstTile.Row * 2;
+                        int mapX = tstTile.Col * 2;
+                        int mapY = tstTile.Row * 2;
 
-                        System.Windows.Media.Color colTL = MosaicWallConfig.Settings.Mosaic.ColorMap[idx2, idy].color;
-                        System.Windows.Media.Color colTR = MosaicWallConfig.Settings.Mosaic.ColorMap[idx2 + 1, idy].color;
-                        System.Windows.Media.Color colBL = MosaicWallConfig.Settings.Mosaic.ColorMap[idx2, idy + 1].color;
-                        System.Windows.Media.Color colBR = MosaicWallConfig.Settings.Mosaic.ColorMap[idx2 + 1, idy + 1].color;
+                        System.Windows.Media.Color colTL = MosaicWallConfig.Settings.Mosaic.ColorMap[mapX, mapY].color;
+                        System.Windows.Media.Color colTR = MosaicWallConfig.Settings.Mosaic.ColorMap[mapX + 1, mapY].color;
+                        System.Windows.Media.Color colBL = MosaicWallConfig.Settings.Mosaic.ColorMap[mapX, mapY + 1].color;
+                        System.Windows.Media.Color colBR = MosaicWallConfig.Settings.Mosaic.ColorMap[mapX + 1, mapY + 1].color;
 
                         Mosaic.ProcessTile(curFile, config.TargetOpacity, destFile, textOverlay, config.TextOverlayOpacity,
                             config.MaxTileWidth, config.MaxTileHeight,
@@ -558,7 +557,7 @@ namespace MosaicWall
                         if (File.Exists(originalVideoFileName))
                             File.Delete(originalVideoFileName);
 
-                        File.Copy(Path.Combine(Path.GetDirectoryName(tstTile.OriginalPath), Path.GetFileName(tstTile.OriginalPath)), originalVideoFileName);
+                        File.Copy(tstTile.OriginalPath, originalVideoFileName);
                     }
 
                     return true;
@@ -637,7 +636,7 @@ namespace MosaicWall
             Mosaic m = MosaicWallConfig.Settings.Mosaic;
             MosaicWallConfig p = MosaicWallConfig.Settings;
 
-            int numSleepMS = 500;
+            int maxSleeps = 500;
 
             int totalTiles = p.NumTilesY * p.NumTilesX;
 
@@ -722,7 +721,7 @@ namespace MosaicWall
                 // placeThreadSleeping, which ends the wait early when a file lands in the drop
                 // folder. Leaving the normal run mode ends it too, so the thread is gone before the
                 // next Run starts another.
-                while (placeThreadSleeping && count < numSleepMS && MosaicWallConfig.Settings.RunMode == MosaicWallConfig.RUN_MODE_NORMAL)
+                while (placeThreadSleeping && count < maxSleeps && MosaicWallConfig.Settings.RunMode == MosaicWallConfig.RUN_MODE_NORMAL)
                 {
                     count++;
                     Thread.Sleep(10);
@@ -1219,35 +1218,35 @@ namespace MosaicWall
 
         private bool ToolPicker_SelectionMadeHandler(int selection)
         {
-            // The current page is hidden first. Selection 4 shuts the app down and leaves no page
-            // shown.
+            // The current page is hidden first. TOOLPICKER_CLOSE shuts the app down and leaves no
+            // page shown.
             curControl.Visibility = Visibility.Collapsed;
 
             switch  (selection)
             {
                 // settings page
-                case 0:
+                case ToolPickerControl.TOOLPICKER_SETTINGS:
                     curControl = settings;
                     curControl.Visibility = Visibility.Visible;
                     break;
                 // home page
-                case 1:
+                case ToolPickerControl.TOOLPICKER_HOME:
                     curControl = homeControl;
                     curControl.Visibility = Visibility.Visible;
                     break;
                 // logs
-                case 3:
+                case ToolPickerControl.TOOLPICKER_LOGS:
                     curControl = logs;
                     curControl.Visibility = Visibility.Visible;
                     break;
                 // mosaic
-                case 2:
+                case ToolPickerControl.TOOLPICKER_EXPLORE:
                     curControl = mosaicControl;
                     // The mosaic page is shown through FadeIn rather than by setting Visibility
                     // directly.
                     mosaicControl.FadeIn();
                     break;
-                case 4:
+                case ToolPickerControl.TOOLPICKER_CLOSE:
                     Application.Current.Shutdown();
                     break;
             }

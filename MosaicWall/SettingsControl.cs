@@ -110,8 +110,8 @@ namespace MosaicWall
         // Clearing DataContext first forces every binding to re-read. Assigning the same object
         // again would not raise a change, and after New or Load the bound object is a different
         // instance.
-        this.DataContext = (object)null;
-        this.DataContext = (object)MosaicWallConfig.Settings;
+        this.DataContext = null;
+        this.DataContext = MosaicWallConfig.Settings;
       }
 
       private void buttonBrowseConfig_Click(object sender, RoutedEventArgs e)
@@ -121,8 +121,8 @@ namespace MosaicWall
         // to the previous Settings.
         if (!(DialogResult.OK == openFileDialog.ShowDialog()) || MosaicWallConfig.Load(openFileDialog.FileName) == null)
           return;
-        this.DataContext = (object)null;
-        this.DataContext = (object)MosaicWallConfig.Settings;
+        this.DataContext = null;
+        this.DataContext = MosaicWallConfig.Settings;
       }
 
       private void buttonSaveConfig_Click(object sender, RoutedEventArgs e)
